@@ -520,9 +520,8 @@ namespace BLL
                 el = dal.Table.Where(el1 => el1.ElementGuid == dtoManager.ElementGuid).FirstOrDefault();
                 if (el != null)
                 {
-                    // The mapped object replaces the local reference and is never attached, so for
-                    // an existing manager SaveChanges writes nothing new.
-                    el = Program.Mapper.Map<Manager>(dtoManager);
+                    // The dto is mapped onto the tracked row, so SaveChanges writes the update.
+                    Program.Mapper.Map(dtoManager, el);
                 }
                 else
                 {
@@ -811,9 +810,9 @@ namespace BLL
             using (PlatformDAL<Function> dal = new PlatformDAL<Function>())
             {
                 // Rows are loaded into memory first so the text timestamp can be parsed as a date
-                // for sorting. At most 4 are returned, whatever count is passed.
+                // for sorting. At most count are returned.
                 systems = dal.Table.Where(s => s.Type.ToLower() == "system" && s.TimeStamp != null).ToList()
-                    .OrderByDescending(s => System.Convert.ToDateTime(s.TimeStamp)).Take(4).ToList();
+                    .OrderByDescending(s => System.Convert.ToDateTime(s.TimeStamp)).Take(count).ToList();
 
                 foreach (Function f in systems)
                 {
@@ -1047,10 +1046,9 @@ namespace BLL
             Function f;
             using (PlatformDAL<Function> dal = new PlatformDAL<Function>())
             {
-                // sname is not lower-cased here, so a system name containing capitals can fail
-                // this match. After that, the search falls back to any "mt5" function with the
-                // name, then to any function at all.
-                f = dal.Table.Where(el => el.Name.ToLower() == functionName.ToLower() && el.SystemName.ToLower() == sname).FirstOrDefault();
+                // Both names are compared lower-cased. After that, the search falls back to any
+                // "mt5" function with the name, then to any function at all.
+                f = dal.Table.Where(el => el.Name.ToLower() == functionName.ToLower() && el.SystemName.ToLower() == sname.ToLower()).FirstOrDefault();
                 if (f == null)
                 {
                     f = dal.Table.Where(el => el.Name.ToLower() == functionName.ToLower() && el.Platform == "mt5").FirstOrDefault();
@@ -1077,7 +1075,7 @@ namespace BLL
             Element el;
             using (PlatformDAL<Element> dal = new PlatformDAL<Element>())
             {
-                el = dal.Table.Where(f => f.Name.ToLower() == logicName.ToLower() && f.SystemName.ToLower() == sname).FirstOrDefault();
+                el = dal.Table.Where(f => f.Name.ToLower() == logicName.ToLower() && f.SystemName.ToLower() == sname.ToLower()).FirstOrDefault();
                 if (el != null)
                 {
                     uxf = Program.Mapper.Map<uxDtoLogic>(el);
@@ -1096,7 +1094,7 @@ namespace BLL
             Element el;
             using (PlatformDAL<Element> dal = new PlatformDAL<Element>())
             {
-                el = dal.Table.Where(f => f.Name.ToLower() == elementName.ToLower() && f.SystemName.ToLower() == sname).FirstOrDefault();
+                el = dal.Table.Where(f => f.Name.ToLower() == elementName.ToLower() && f.SystemName.ToLower() == sname.ToLower()).FirstOrDefault();
                 if (el != null)
                 {
                     uxf = Program.Mapper.Map<uxDtoElement>(el);
@@ -1115,7 +1113,7 @@ namespace BLL
             Variable el;
             using (PlatformDAL<Variable> dal = new PlatformDAL<Variable>())
             {
-                el = dal.Table.Where(f => f.Name.ToLower() == varName.ToLower() && f.SystemName.ToLower() == sname).FirstOrDefault();
+                el = dal.Table.Where(f => f.Name.ToLower() == varName.ToLower() && f.SystemName.ToLower() == sname.ToLower()).FirstOrDefault();
                 if (el != null)
                 {
                     uxf = Program.Mapper.Map<uxDtoVariable>(el);
@@ -1381,9 +1379,15 @@ namespace BLL
                     systemGuid = e.SystemGuid;
                 }
 
-                // This block is empty, so every known element is reported as not referenced.
+                // Other elements of the system whose dependencies name this element by guid or name.
                 if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(systemGuid))
                 {
+                    using (PlatformDAL<Element> dal = new PlatformDAL<Element>())
+                    {
+                        foreach (string r in dal.Table.Where(r => r.SystemGuid == systemGuid && r.ElementGuid != guid
+                            && r.Dependencies.Any(d => d.DependencyGuid == guid || d.Name == name)).Select(r => r.Name).ToList())
+                            references += name + _T(" is referenced by ") + r + "." + Environment.NewLine;
+                    }
                 }
             }
             catch(Exception ex)
@@ -1432,8 +1436,7 @@ namespace BLL
 
             using (ConfigDAL<MT5.Model.Language> dal = new ConfigDAL<MT5.Model.Language>())
             {
-                // The culture argument is ignored; the lookup always uses Program.Culture.
-                l = dal.Table.Where(o => o.Lang == Program.Culture).FirstOrDefault();
+                l = dal.Table.Where(o => o.Lang == culture).FirstOrDefault();
                 if (l != null)
                 {
                     languageitem = new uxDtoLanguage()
@@ -1981,11 +1984,9 @@ namespace BLL
                     f = null;
                     using (PlatformDAL<Function> dal = new PlatformDAL<Function>())
                     {
-                        // Both lookups match by Name only, so the "found by ElementGuid" message
-                        // is logged for a name match and the second query never finds anything
-                        // new. The first function with the same name in any system is the one that
-                        // gets updated.
-                        f = dal.Table.Where(e => e.Name == jsonFunction.Name).FirstOrDefault();
+                        // The guid is looked up first, then the name; by name, the first function
+                        // with that name in any system is the one that gets updated.
+                        f = dal.Table.Where(e => e.ElementGuid == jsonFunction.ElementGuid).FirstOrDefault();
                         if (f != null)
                             ProgramMain.Program.Log("(JSON) Element [" + f.Name + "] found by ElementGuid: " + f.ElementGuid);
                         else
@@ -2014,11 +2015,10 @@ namespace BLL
                         {
                             ProgramMain.Program.Log("(JSON) Element version less than or equal to current version. dal=" + f.Version + " json=" + upgradeversion);
                             ProgramMain.Program.Log("(JSON) Element NOT Installing: " + jsonFunction.Name);
-                            // Setting jsonFunction to null marks the file as skipped, but the code
-                            // below still runs with it. f is not null here, so f.Set(null) is
-                            // reached and its outcome decides whether anything is written; either
-                            // way the caller receives null.
+                            // The file is skipped: the store is left as it was and the caller
+                            // receives null.
                             jsonFunction = null;
+                            return null;
                         }
                         else
                         {
@@ -2040,12 +2040,11 @@ namespace BLL
                     }
                     else
                     {
-                        // f was loaded by a context that has already been disposed, so this new
-                        // context does not track it. Whether SaveChanges writes the change depends
-                        // on how PlatformDAL attaches entities.
+                        // f was loaded by a context that is gone, so the row is read again in this
+                        // one, which then tracks the change.
                         using (PlatformDAL<Function> dal = new PlatformDAL<Function>())
                         {
-                            
+                            f = dal.Table.Where(e => e.ElementGuid == jsonFunction.ElementGuid).First();
                             f.Set(jsonFunction);
                             dal.SaveChanges();
                         }

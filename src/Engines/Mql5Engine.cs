@@ -198,6 +198,7 @@ namespace BLL.Engines
                 {
                     foreach (Element element in eDal.Table.Where(el => el.ElementGuid == guid).ToList())
                     {
+                        Add(element);
                         if (element is Function)
                         {
                             Function f = element as Function;

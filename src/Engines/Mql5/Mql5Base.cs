@@ -1,4 +1,3 @@
-using BLL.Engines.Mql4;
 using ExtensionInterfaces;
 using System;
 using System.Collections.Generic;
