@@ -198,9 +198,9 @@ namespace BLL.Engines
                 {
                     foreach (Element element in eDal.Table.Where(el => el.ElementGuid == guid).ToList())
                     {
-                        Add(element);
                         if (element is Function)
                         {
+                            Add(element);
                             Function f = element as Function;
                             // A function that returns a value gets a global named "_" + name,
                             // initialised to 0, to hold its result. For example, fnCalc returning

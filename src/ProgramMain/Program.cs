@@ -89,9 +89,11 @@ namespace ProgramMain
             cfg.CreateMap<Manager, uxDtoManager>().ReverseMap();
             cfg.CreateMap<DisplayInfo, uxDtoDisplayInfo>().ReverseMap();
             cfg.CreateMap<Message, uxDtoMessage>().ReverseMap();
-            cfg.CreateMap<Tag, uxDtoTag>().ReverseMap();
+            // A stored tag keeps its element; a new one takes it from the element it is set on.
+            cfg.CreateMap<Tag, uxDtoTag>().ReverseMap().ForMember(t => t.ElementGuid, o => o.Ignore());
 
-            cfg.CreateMap<Element, dtoElement>();
+            // The flowchart XML writes every element's version, so none is null.
+            cfg.CreateMap<Element, dtoElement>().ForMember(d => d.Version, o => o.NullSubstitute(""));
             cfg.CreateMap<Function, dtoFunction>();
             cfg.CreateMap<Variable, dtoVariable>();
             cfg.CreateMap<dtoVariable, Variable>();
