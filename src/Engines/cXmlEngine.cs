@@ -155,7 +155,7 @@ namespace BLL.Engines
         /// <summary>
         /// Orders links by their numeric text. Unnumbered links count as 1, and a duplicate number
         /// is bumped to the next free one. Example: texts "2", "", "1" give keys 2, 1, 3, so the
-        /// order is the empty link, the "1" link, then the "2" link.
+        /// order is the empty link, the "2" link, then the "1" link.
         /// </summary>
         private DiagramLinkCollection SortLinks(DiagramLinkCollection links)
         {

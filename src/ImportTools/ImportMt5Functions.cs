@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace MT5.ImportTools
     /// Imports functions and enumerations from JSON files. A function file holds one function or
     /// an array of them, each in the form of uxDtoFunction. An enumeration file holds an array of
     /// objects with Name, Value, UserValue, EnumType and DisplayOrder. The platform library is
-    /// Data/mt5-platform.json beside this assembly.
+    /// Data/mt5-platform.json beside the program.
     /// </summary>
     public static class ImportMt5Functions
     {
@@ -21,7 +22,7 @@ namespace MT5.ImportTools
         /// </summary>
         public static void Load()
         {
-            string file = Path.Combine(Path.GetDirectoryName(typeof(ImportMt5Functions).Assembly.Location), "Data", "mt5-platform.json");
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "mt5-platform.json");
             using (var dal = new PlatformDAL<Function>())
             {
                 foreach (uxDtoFunction f in Read(file))
