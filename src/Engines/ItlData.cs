@@ -26,7 +26,7 @@ namespace MT5.Engines
             string[] parts = itlLine.Split('|').Select(p => p.Trim()).ToArray();
             Command = parts[0];
             Type = parts.Length > 1 ? parts[1] : "";
-            if (parts.Length > 2)
+            if (parts.Length > 2 && parts[2] != "")
                 SetDtoElement(parts[2]);
             RowType = parts.Length > 3 ? parts[3] : "";
             Entry = parts.Length > 4 && parts[4] == "entry";

@@ -149,8 +149,6 @@ namespace MT5.Model
 
         public Variable()
         {
-            bOnInputList = "false";
-            bOnOpenTradeList = "false";
         }
 
         private Variable(ILazyLoader lazyLoader) : base(lazyLoader)

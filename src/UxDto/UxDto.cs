@@ -161,7 +161,6 @@ namespace UxDto
 
     public class uxDtoTreeView
     {
-        public int Id { get; set; }
         public string GroupName { get; set; }
         public string MenuNames { get; set; }
         public string ImageName { get; set; }
