@@ -724,7 +724,7 @@ namespace BLL
         }
 
         /// <summary>
-        /// Lookups run in a fixed order: function, logic, variable, loop, element. The first match
+        /// Lookups run in a fixed order: function, variable, logic, loop, element. The first match
         /// wins, so a guid present in both Element and Function resolves to whichever comes first.
         /// </summary>
         public static uxDtoElement GetUxElement(string guid)
@@ -733,13 +733,13 @@ namespace BLL
             if (function != null)
                 return function;
 
-            uxDtoLogic logic = GetUxLogic(guid);
-            if (logic != null)
-                return logic;
-
             uxDtoVariable variable = GetVariable(guid);
             if (variable != null)
                 return variable;
+
+            uxDtoLogic logic = GetUxLogic(guid);
+            if (logic != null)
+                return logic;
             
             uxDtoLoop loop = GetUxLoop(guid);
             if (loop != null)
@@ -1125,12 +1125,10 @@ namespace BLL
         public static List<uxDtoVariable> GetVariablesByFunctionParameterGuid(string functionParameterGuid)
         {
             List<uxDtoVariable> uxf = new List<uxDtoVariable>();
-            Variable el;
             using (PlatformDAL<Variable> dal = new PlatformDAL<Variable>())
             {
-                // Returns at most one variable even when several share the parameter guid.
-                el = dal.Table.Where(f => f.FunctionParameterGuid == functionParameterGuid).FirstOrDefault();
-                if (el != null)
+                // Every parameter of the function.
+                foreach (Variable el in dal.Table.Where(f => f.FunctionParameterGuid == functionParameterGuid).ToList())
                 {
                     uxf.Add(Program.Mapper.Map<uxDtoVariable>(el));
                 }
@@ -2046,6 +2044,11 @@ namespace BLL
                         {
                             f = dal.Table.Where(e => e.ElementGuid == jsonFunction.ElementGuid).First();
                             f.Set(jsonFunction);
+                            dal.SaveChanges();
+                        }
+                        using (PlatformDAL<Variable> dal = new PlatformDAL<Variable>())
+                        {
+                            dal.Table.RemoveRange(dal.Table.Where(v => v.FunctionParameterGuid == "_666_"));
                             dal.SaveChanges();
                         }
                     }

@@ -141,10 +141,16 @@ namespace BLL
     public class dtoOption
     {
         public string Name { get; set; }
+        public string DisplayName { get; set; }
         public string Category { get; set; }
+        public string DataType { get; set; }
         public string Value { get; set; }
         public string DefaultValue { get; set; }
         public string EnumType { get; set; }
+        public string Icon { get; set; }
+        public int? DisplayOrder { get; set; }
+        public string Lang { get; set; }
+        public string ToolTip { get; set; }
         public List<string> EnumList { get; set; }
 
         public dtoOption Set(UserOption option)

@@ -200,7 +200,8 @@ namespace BLL.Engines
                     {
                         if (element is Function)
                         {
-                            Add(element);
+                            if (!drawingOnly)
+                                Add(element);
                             Function f = element as Function;
                             // A function that returns a value gets a global named "_" + name,
                             // initialised to 0, to hold its result. For example, fnCalc returning

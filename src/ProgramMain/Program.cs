@@ -92,8 +92,13 @@ namespace ProgramMain
             // A stored tag keeps its element; a new one takes it from the element it is set on.
             cfg.CreateMap<Tag, uxDtoTag>().ReverseMap().ForMember(t => t.ElementGuid, o => o.Ignore());
 
-            // The flowchart XML writes every element's version, so none is null.
-            cfg.CreateMap<Element, dtoElement>().ForMember(d => d.Version, o => o.NullSubstitute(""));
+            // The flowchart XML writes every element's version, so no dto element's is null.
+            cfg.ForAllMaps((map, m) =>
+            {
+                if (typeof(dtoElement).IsAssignableFrom(map.DestinationType))
+                    m.ForMember("Version", o => o.NullSubstitute(""));
+            });
+            cfg.CreateMap<Element, dtoElement>();
             cfg.CreateMap<Function, dtoFunction>();
             cfg.CreateMap<Variable, dtoVariable>();
             cfg.CreateMap<dtoVariable, Variable>();

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using MT5.Model;
@@ -43,6 +45,32 @@ namespace MT5.Sql
             modelBuilder.Entity<Element>().HasOne(e => e.Tag).WithOne().HasForeignKey<Tag>(t => t.ElementGuid).IsRequired();
             modelBuilder.Entity<Function>().HasMany(f => f.Parameters).WithOne().HasForeignKey(v => v.FunctionParameterGuid);
             modelBuilder.Entity<Variable>().HasOne(v => v.Offset).WithOne().HasForeignKey<Offset>(o => o.ElementGuid).IsRequired();
+        }
+
+        /// <summary>
+        /// A deleted element takes its child rows, and a function its parameter rows, with it, as
+        /// the database's cascade would (it is opened with Foreign Keys=False).
+        /// </summary>
+        public override int SaveChanges(bool acceptAllChangesOnSuccess)
+        {
+            var done = new HashSet<Element>();
+            List<Element> deleted;
+            while ((deleted = ChangeTracker.Entries<Element>().Where(e => e.State == EntityState.Deleted && !done.Contains(e.Entity)).Select(e => e.Entity).ToList()).Count > 0)
+                foreach (Element element in deleted)
+                {
+                    string guid = element.ElementGuid;
+                    done.Add(element);
+                    RemoveRange(Set<Dependency>().Where(r => r.ElementGuid == guid));
+                    RemoveRange(Set<Condition>().Where(r => r.ElementGuid == guid));
+                    RemoveRange(Set<Manager>().Where(r => r.ElementGuid == guid));
+                    RemoveRange(Set<DisplayInfo>().Where(r => r.ElementGuid == guid));
+                    RemoveRange(Set<Message>().Where(r => r.ElementGuid == guid));
+                    RemoveRange(Set<Tag>().Where(r => r.ElementGuid == guid));
+                    RemoveRange(Set<Offset>().Where(r => r.ElementGuid == guid));
+                    if (element is Function)
+                        RemoveRange(Set<Variable>().Where(v => v.FunctionParameterGuid == guid));
+                }
+            return base.SaveChanges(acceptAllChangesOnSuccess);
         }
     }
 

@@ -26,6 +26,10 @@ namespace BLL.Tests
             Assert.Equal("4", Utils.GetOption(name).Value);
             using (var dal = new ConfigDAL<UserOption>())
                 Assert.Equal(1, dal.Table.Count(o => o.Name == name && o.Lang == culture));
+            string added = "add" + Short();
+            Utils.SetOption(new uxDtoOption { Name = added, DisplayName = "Added", Category = "General", DataType = "int", Icon = "i.png", ToolTip = "tip", DisplayOrder = 3 });
+            uxDtoOption got = Utils.GetOption(added);
+            Assert.Equal(new[] { "Added", "int", "i.png", "tip", culture, "3" }, new[] { got.DisplayName, got.DataType, got.Icon, got.ToolTip, got.Lang, got.DisplayOrder.ToString() });
 
             // GetAll: DisplayOrder > 0 only, highest first, with the values of the option's enum.
             Seed(new Enumeration { Name = enumName, Value = "A", EnumType = "user", DisplayOrder = 1 },
@@ -34,8 +38,8 @@ namespace BLL.Tests
                  new UserOption { Name = "high", Lang = culture, DisplayOrder = 5 },
                  new UserOption { Name = "hidden", Lang = culture, DisplayOrder = 0 });
             List<dtoOption> all = options.GetAll();
-            Assert.Equal(new[] { "high", "low" }, all.Select(o => o.Name));
-            Assert.Equal(new[] { "A", "B" }, all[1].EnumList.OrderBy(v => v));
+            Assert.Equal(new[] { "high", added, "low" }, all.Select(o => o.Name));
+            Assert.Equal(new[] { "A", "B" }, all[2].EnumList.OrderBy(v => v));
 
             Program.Culture = "o" + Short();
             Assert.Equal("", options.GetValue(name));

@@ -54,8 +54,9 @@ namespace BLL.Tests
             uxDtoFunction sys = NewSystem("Gen" + s);
             string sg = sys.ElementGuid;
 
-            uxDtoVariable count = Var(sys, "count", "int", "5"), mode = Var(sys, "mode", "int", "MODE_A", "parameter"), end = Var(sys, "end", "void", "", "end", "end");
+            uxDtoVariable count = Var(sys, "count", "int", "5"), hits = Var(sys, "hits", "int", "hits + 1"), mode = Var(sys, "mode", "int", "MODE_A", "parameter"), end = Var(sys, "end", "void", "", "end", "end");
             mode.EnumName = enumName;
+            hits.DefaultValue = "0";
             Seed(new Enumeration { Name = enumName, Value = "MODE_A", UserValue = "1", EnumType = "user", DisplayOrder = 1 },
                  new Enumeration { Name = enumName, Value = "MODE_B", UserValue = "2", EnumType = "user", DisplayOrder = 2 });
             var start = new uxDtoElement { ElementGuid = G(), Name = "start", Type = "start", Comment = "#include <x.mqh>", SystemGuid = sg, SystemName = sys.Name };
@@ -69,9 +70,10 @@ namespace BLL.Tests
             };
             uxDtoFunction ima = Utils.GetFunctionByName("iMA", "MT5");
             Utils.SaveAsToSystem(ref ima, sys, "functions", sys.Name, 0);
+            ima.Parameters.Single(p => p.Name == "ma_period").Value = "50";
             var loop = new uxDtoFunction { ElementGuid = G(), Name = "Repeat", Type = "loop", FunctionTypeType = "loop", Code = "for(int i = 0; i < 3; i++)", SystemGuid = sg, SystemName = sys.Name };
             var ext = new uxDtoElement { ElementGuid = G(), Name = "Ext", Type = extType, SystemGuid = sg, SystemName = sys.Name };
-            foreach (uxDtoVariable v in new[] { count, mode, end })
+            foreach (uxDtoVariable v in new[] { count, hits, mode, end })
                 Utils.Save(v);
             Utils.Save(ima);
             Utils.Save(loop);
@@ -84,7 +86,7 @@ namespace BLL.Tests
             Func<string, string> begin = g => "begin|element|" + g, terminate = g => "terminate|element|" + g;
             var itl = new Hashtable
             {
-                { sg, new List<string> { begin(sg) + "||entry", begin(start.ElementGuid), terminate(start.ElementGuid), begin(ima.ElementGuid), terminate(ima.ElementGuid),
+                { sg, new List<string> { begin(sg) + "||entry", begin(start.ElementGuid), terminate(start.ElementGuid), begin(hits.ElementGuid), terminate(hits.ElementGuid), begin(ima.ElementGuid), terminate(ima.ElementGuid),
                     begin(ext.ElementGuid), terminate(ext.ElementGuid), begin(logic.ElementGuid), "begin|row||true", begin(loop.ElementGuid), terminate(loop.ElementGuid),
                     "terminate|row||true", "begin|row||false", begin(end.ElementGuid), terminate(end.ElementGuid), "terminate|row||false",
                     terminate(logic.ElementGuid), terminate(sg) + "||entry" } },
@@ -103,19 +105,21 @@ namespace BLL.Tests
                     Directory.Delete(Utils.GetExtensionDirectory());
             }
 
-            foreach (string line in new[] { "#define CHART NULL", "#define MODE_A 1", "#define MODE_B 2", "int count = 5;", "int _handle_iMA;",
+            foreach (string line in new[] { "#define CHART NULL", "#define MODE_A 1", "#define MODE_B 2", "int count = 5;", "int hits = 0;", "int _handle_iMA;",
                 "double _buffer_iMA[1 + 1];", "double _iMA = 0;", "#include <x.mqh>" })
                 Assert.Contains(NL + line + NL, NL + code);
             string onInit = Block(code, "int OnInit()");
-            Assert.Contains("_handle_iMA =iMA(SYMBOL_CURRENT,PERIOD_CURRENT,14,0,MODE_SMA,PRICE_CLOSE);", onInit);
+            Assert.Contains("_handle_iMA =iMA(SYMBOL_CURRENT,PERIOD_CURRENT,50,0,MODE_SMA,PRICE_CLOSE);", onInit);
+            foreach (string head in new[] { "int OnInit()", "void OnDeinit(", "void fnWriteComment(" })
+                Assert.Equal(1, code.Split(new[] { head }, StringSplitOptions.None).Length - 1);
             Assert.DoesNotContain("__VTS_ONINIT_CODE__", code);
             Assert.Contains(sys.Name + "();", Block(code, "void OnTick()"));
-            Assert.Contains("void fnWriteComment(string text)", code);
 
             string body = Block(code, "void " + sys.Name + "()");
             Assert.Equal(code.Count(c => c == '{'), code.Count(c => c == '}'));
             string[] order =
             {
+                "hits = hits + 1;",
                 "if(CopyBuffer(_handle_iMA, 0,1, 1, _buffer_iMA) != -1)\n _iMA = _buffer_iMA[0];",
                 "ExtCall_" + s + "();",
                 "if ( (( ( Close[1] > Open[1] ) && ( Close[1+1] < Open[1+1]) )) && ( count > 2 ))" + NL + "{",
@@ -150,6 +154,11 @@ namespace BLL.Tests
             Assert.Equal("fnCalc", f.Name);
             Assert.Equal(guids, f.Parameters.Select(p => p.ElementGuid));
             Assert.Equal(new[] { "period int", "level double" }, f.Parameters.Select(p => p.Name + " " + p.DataType));
+
+            // By-reference parameters stay by reference.
+            f.Code = "void fnShiftPrice(double &price, const int offset, double &buf[])\n{\n}";
+            Utils.ParseFunctionPrototypeFromCode(ref f);
+            Assert.Equal("void fnShiftPrice(double& price,int offset,double& buf[])", Utils.GetCodePrototype(f));
         }
 
         /// <summary>Stores the elements, draws them and returns the XML of the drawing.</summary>
@@ -164,13 +173,16 @@ namespace BLL.Tests
             }
             foreach (var pair in guids)
                 nodes = nodes.Replace("{" + pair.Key + "}", pair.Value);
-            var fn = new dtoFunction { ElementGuid = G(), Name = "fnDraw", Type = "function", Version = "1.2",
-                DrawingXml = Encoding.ASCII.GetBytes("<Diagram Tag=\"d\">" + nodes + links + "</Diagram>") };
+            // A new system, stored and read back as the shell does.
+            uxDtoFunction sys = Utils.NewSystem("fnDraw" + Short());
+            sys.DrawingXml = Encoding.ASCII.GetBytes("<Diagram Tag=\"d\">" + nodes + links + "</Diagram>");
+            Utils.Save(sys);
+            var fn = Program.Mapper.Map<dtoFunction>(Utils.GetSystem(sys.ElementGuid));
             var reports = new List<BuildProgress>();
             XElement root = XElement.Parse(new cXmlEngine(new SyncProgress(reports), 1, 2).GetXml(fn));
             Assert.Equal(new[] { 1, 2 }, reports.Select(r => r.Step).Distinct());
             XElement function = root.Element("FUNCTION");
-            Assert.Equal(new[] { "fnDraw", "1.2", "function", fn.ElementGuid, "" }, new[] { "NAME", "VERSION", "TYPE", "GUID", "VALUE" }.Select(a => (string)function.Attribute(a)));
+            Assert.Equal(new[] { sys.Name, "", "system", sys.ElementGuid, "" }, new[] { "NAME", "VERSION", "TYPE", "GUID", "VALUE" }.Select(a => (string)function.Attribute(a)));
             return function;
         }
 

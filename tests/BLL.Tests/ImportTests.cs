@@ -62,6 +62,20 @@ namespace BLL.Tests
 
             Assert.NotNull(Utils.LoadJsonFile(WriteJson(Json(G(), name + "X", "1", "forced")), true));
             Assert.Equal(new[] { "1", "forced" }, new[] { Utils.GetSystem(g).Version, Utils.GetSystem(g).Comment });
+
+            // A parameter that an upgrade dropped may come back with a later file.
+            uxDtoFunction p = Fn(null, "fnPar" + Short(), "int a", "int b", "int c");
+            p.Version = "2.0";
+            Utils.LoadJsonFile(WriteJson(p));
+            uxDtoVariable c = p.Parameters[2];
+            p.Parameters.Remove(c);
+            p.Version = "3.0";
+            Utils.LoadJsonFile(WriteJson(p));
+            p.Parameters.Add(c);
+            p.Version = "2.5";
+            Assert.NotNull(Utils.LoadJsonFile(WriteJson(p), true));
+            uxDtoFunction stored = Utils.GetSystem(p.ElementGuid);
+            Assert.Equal(new[] { "2.5", "a", "b", "c" }, new[] { stored.Version }.Concat(stored.Parameters.Select(x => x.Name).OrderBy(n => n)));
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace BLL.Tests
             Utils.Save(fn);
             uxDtoFunction stored = Utils.GetSystem(fn.ElementGuid);
             Assert.Equal(new[] { "p1", "p2" }, stored.Parameters.Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "p1", "p2" }, Utils.GetVariablesByFunctionParameterGuid(fn.ElementGuid).Select(p => p.Name).OrderBy(n => n));
             Assert.Equal("#include <x.mqh>", Assert.Single(stored.Dependencies).Data);
 
             uxDtoVariable v = Var(sys, "vLots", "double", "0.1");
@@ -41,13 +42,21 @@ namespace BLL.Tests
             Utils.Save(new uxDtoManager { ElementGuid = logic.ElementGuid, Name = "m2" });
             Assert.Equal("m2", Assert.Single(Utils.GetManagers(sys.ElementGuid)).Name);
 
-            // SaveFunction replaces a function of the same name and system, keeping its guid.
+            // SaveFunction replaces a function of the same name and system, keeping its guid, and
+            // the rows of the old one go with it.
             uxDtoFunction fnB = Fn(sys, "fnB", "int a"), fnB2 = Fn(sys, "fnB", "int a", "int b");
             fnB.ElementGuid = fnB2.ElementGuid = null;
+            foreach (uxDtoFunction f in new[] { fnB, fnB2 })
+            {
+                f.Tag = new uxDtoTag { Name = "t" };
+                f.DisplayInfoes.Add(new uxDtoDisplayInfo { TreeviewName = "functions" });
+            }
             Utils.SaveFunction(ref fnB);
             Utils.SaveFunction(ref fnB2);
             Assert.Equal(fnB.ElementGuid, fnB2.ElementGuid);
             Assert.Equal(new[] { "a", "b" }, Utils.GetSystem(fnB.ElementGuid).Parameters.Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(new[] { 1, 1, 1 }, new[] { Count<Function>(f => f.ElementGuid == fnB.ElementGuid),
+                Count<Tag>(t => t.ElementGuid == fnB.ElementGuid), Count<DisplayInfo>(d => d.ElementGuid == fnB.ElementGuid) });
 
             // SaveAsToSystem: a user-owned copy under a new guid, its parameters relinked.
             uxDtoFunction copy = Utils.GetSystem(fnC.ElementGuid);
@@ -69,7 +78,8 @@ namespace BLL.Tests
             Assert.Null(Utils.GetVariableByName("vLots", other.Name));
             Assert.IsType<uxDtoFunction>(Utils.GetUxElement(fn.ElementGuid));
             Assert.IsType<uxDtoLogic>(Utils.GetUxElement(logic.ElementGuid));
-            Assert.Equal("vLots", Utils.GetUxElement(v.ElementGuid).Name);
+            var uxVariable = Assert.IsType<uxDtoVariable>(Utils.GetUxElement(v.ElementGuid));
+            Assert.Equal(new[] { "vLots", "0.1", "double" }, new[] { uxVariable.Name, uxVariable.Value, uxVariable.DataType });
             Assert.Null(Utils.GetUxElement(G()));
 
             Assert.Equal(Sorted("fnA", "fnB", "fnC", sys.Name), Sorted(Utils.GetFunctions(sys.ElementGuid).Select(f => f.Name).ToArray()));
@@ -125,39 +135,59 @@ namespace BLL.Tests
             Assert.Equal("vLone is not referenced.", Utils.GetReferences(lone.ElementGuid));
         }
 
+        /// <summary>The element rows and the child rows of these elements.</summary>
+        private static int Rows(params string[] g)
+        {
+            return Count<Element>(e => g.Contains(e.ElementGuid)) + Count<Dependency>(d => g.Contains(d.ElementGuid)) + Count<Condition>(c => g.Contains(c.ElementGuid))
+                + Count<Manager>(m => g.Contains(m.ElementGuid)) + Count<DisplayInfo>(d => g.Contains(d.ElementGuid)) + Count<Message>(m => g.Contains(m.ElementGuid))
+                + Count<Tag>(t => g.Contains(t.ElementGuid)) + Count<Offset>(o => g.Contains(o.ElementGuid));
+        }
+
         [Fact]
         public void DeleteElementAndDeleteSystem_LeaveNothingOfTheSystem()
         {
-            uxDtoFunction sys = NewSystem("Del" + Short());
-            uxDtoFunction fn = Fn(sys, "fnDel", "int a"), fn2 = Fn(sys, "fnKeep", "int b", "int c");
-            foreach (var f in new[] { fn, fn2 })
+            uxDtoFunction sys = NewSystem("Del" + Short()), other = NewSystem("Keep" + Short());
+            uxDtoFunction fn = Fn(sys, "fnDel", "int a"), fn2 = Fn(sys, "fnKeep", "int b", "int c"), fnOther = Fn(other, "fnOther", "int d");
+            // Parameters as ParseFunctionPrototypeFromCode makes them carry no system guid.
+            fn2.Parameters.ForEach(p => p.SystemGuid = null);
+            foreach (var f in new[] { fn, fn2, fnOther })
             {
                 f.Dependencies.Add(new uxDtoDependency { Name = "include", Data = "#include <d.mqh>" });
+                f.Tag = new uxDtoTag { Name = "t" };
+                f.DisplayInfoes.Add(new uxDtoDisplayInfo { TreeviewName = "functions" });
+                f.Messages.Add(new uxDtoMessage { Text = "hi" });
                 Utils.Save(f);
             }
             uxDtoVariable v = Var(sys, "vDel"), v2 = Var(sys, "vKeep");
             Utils.Save(v);
             Utils.Save(v2);
-            var logic = new uxDtoLogic(sys.Name, "lDel")
+            Func<uxDtoFunction, string, uxDtoLogic> logicOf = (owner, name) => new uxDtoLogic(owner.Name, name)
             {
-                ElementGuid = G(), SystemGuid = sys.ElementGuid,
+                ElementGuid = G(), SystemGuid = owner.ElementGuid,
                 Dependencies = { new uxDtoDependency { DependencyGuid = v2.ElementGuid, Name = "vKeep" } },
+                Conditions = { new uxDtoCondition { LeftOperand = "a", Operator = "EQUAL_TO", RightOperand = "1" }, new uxDtoCondition { LeftOperand = "b" } },
             };
-            Utils.Save(logic);
+            uxDtoLogic logic = logicOf(sys, "lDel"), gone = logicOf(sys, "lGone"), otherLogic = logicOf(other, "lOther");
+            foreach (var l in new[] { logic, gone, otherLogic })
+            {
+                Utils.Save(l);
+                Utils.Save(new uxDtoManager { ElementGuid = l.ElementGuid, Name = "m" });
+            }
+            string[] others = new[] { other.ElementGuid, fnOther.ElementGuid, fnOther.Parameters[0].ElementGuid, otherLogic.ElementGuid };
 
             Utils.DeleteElement(v);
             Assert.Null(Utils.GetVariable(v.ElementGuid));
+            Utils.DeleteElement(gone);
             Utils.DeleteElement(new uxDtoFunction { ElementGuid = fn.ElementGuid });
             Assert.Null(Utils.GetSystem(fn.ElementGuid));
-            Assert.Equal(0, Count<Variable>(x => x.FunctionParameterGuid == fn.ElementGuid));
-            Assert.Equal(0, Count<Dependency>(d => d.ElementGuid == fn.ElementGuid));
+            Assert.Equal(0, Rows(v.ElementGuid, gone.ElementGuid, fn.ElementGuid, fn.Parameters[0].ElementGuid));
             Assert.NotNull(Utils.GetSystem(fn2.ElementGuid));
 
             Assert.Equal(0, Utils.DeleteSystem(sys.ElementGuid));
-            var guids = new[] { sys.ElementGuid, fn2.ElementGuid, v2.ElementGuid, logic.ElementGuid };
-            Assert.Equal(0, Count<Element>(e => e.SystemGuid == sys.ElementGuid || guids.Contains(e.ElementGuid)));
-            Assert.Equal(0, Count<Variable>(x => x.SystemGuid == sys.ElementGuid || x.FunctionParameterGuid == fn2.ElementGuid));
-            Assert.Equal(0, Count<Dependency>(d => guids.Contains(d.ElementGuid)));
+            var guids = new[] { sys.ElementGuid, fn2.ElementGuid, v2.ElementGuid, logic.ElementGuid }.Concat(fn2.Parameters.Select(p => p.ElementGuid)).ToArray();
+            Assert.Equal(0, Count<Element>(e => e.SystemGuid == sys.ElementGuid) + Rows(guids));
+            Assert.Equal(0, Count<Variable>(x => x.FunctionParameterGuid == fn2.ElementGuid));
+            Assert.Equal(12, Rows(others));
         }
 
         [Fact]

@@ -42,15 +42,19 @@ namespace BLL.Engines.Mql5
             get { return string.IsNullOrWhiteSpace(Value) ? "" : Name + " = " + Value + ";"; }
         }
 
+        private static readonly Regex m_constant = new Regex(@"^\s*([-+]?[\w.]+|[CD]?'[^']*'|""[^""]*"")\s*$");
+
         /// <summary>
-        /// Externs are declared as inputs. Globals take constants only, so a value that names
-        /// another element is left to the variable's Call.
+        /// Externs are declared as inputs. Globals take constants only, so a value that is an
+        /// expression or names another element is left to the variable's Call, and the declaration
+        /// takes the default value instead when that is a constant.
         /// </summary>
         public string GetDeclaration(List<Mql5Base> elements)
         {
             string declaration = Mql5Utils.GetMql4DataType(DataType) + " " + Name;
-            if (SetValue && !string.IsNullOrWhiteSpace(Value) && !elements.Any(e => e.Name == Value))
-                declaration += " = " + Value;
+            string value = new[] { Value, m_variable.DefaultValue }.FirstOrDefault(v => v != null && m_constant.IsMatch(v) && !elements.Any(e => e.Name == v.Trim()));
+            if (SetValue && value != null)
+                declaration += " = " + value;
             return (m_variable.VarType?.ToLower() == "extern" ? "input " : "") + declaration + ";";
         }
     }
@@ -137,7 +141,7 @@ namespace BLL.Engines.Mql5
                 string name = words[words.Length - 1];
                 dtoVariable v = function.Parameters.FirstOrDefault(p => p.Name == name) ?? new dtoVariable() { ElementGuid = Guid.NewGuid().ToString() };
                 v.Name = name;
-                v.DataType = words[words.Length - 2];
+                v.DataType = words[words.Length - 2] + (parts[0].Contains("&") ? "&" : "");
                 v.DefaultValue = parts.Length > 1 ? parts[1].Trim() : "";
                 v.VarType = "parameter";
                 v.FunctionParameterGuid = function.ElementGuid;
