@@ -1874,9 +1874,9 @@ namespace BLL
                 case ".zip":
                 case ".vts":
                     uxDtoFunction uxz = LoadSystemFromZip(fileName, ignoreVersion);
-                    // This dereferences the result without a null check, so an archive with no
-                    // "system" entry, or one that failed to load, throws here.
-                    Program.ShellService.LoadSystem(uxz.SystemGuid);
+                    // An archive with no "system" entry, or one that failed to load, selects none.
+                    if (uxz != null)
+                        Program.ShellService.LoadSystem(uxz.SystemGuid);
                     return uxz;
 
                 default:
@@ -1898,14 +1898,13 @@ namespace BLL
                     ZipArchive archive = new ZipArchive(zipToOpen, ZipArchiveMode.Read);
                     foreach (ZipArchiveEntry e in archive.Entries)
                     {
-                        // The entry stream is opened before the manifest check, so for
-                        // "manifest.txt" it is left open and never disposed; only the JSON entries
-                        // are disposed, through the StreamReader.
-                        var stream = e.Open();
+                        // The manifest is skipped before its stream is opened; the JSON entries'
+                        // streams are disposed through the StreamReader.
                         if (e.Name == "manifest.txt")
                         {
                             continue;
                         }
+                        var stream = e.Open();
 
                         JsonSerializer serializer = new JsonSerializer();
                         using (StreamReader sr = new StreamReader(stream))
@@ -1914,10 +1913,9 @@ namespace BLL
                             {
                                 // Entry names must look like "kind_rest.json"; the text before the
                                 // first underscore picks the handler, e.g. "variable_3.json" gives
-                                // "variable". A name with no underscore makes Substring throw,
-                                // which the outer catch logs, and the remaining entries are then
-                                // never read.
-                                string key = e.Name.Substring(0, e.Name.IndexOf('_')).Replace(".json", "");
+                                // "variable". A name with no underscore is its own key, which no
+                                // handler takes.
+                                string key = e.Name.Split('_')[0].Replace(".json", "");
                                 switch (key)
                                 {
                                     case "function":
@@ -1926,8 +1924,7 @@ namespace BLL
                                         break;
                                     case "system":
                                         // The last "system" entry read wins and becomes the return
-                                        // value. If the archive has none, null is returned, and
-                                        // LoadJsonFile then dereferences it.
+                                        // value. If the archive has none, null is returned.
                                         uxfunction = serializer.Deserialize<uxDtoFunction>(reader);
                                         Save(uxfunction);
                                         break;
@@ -1982,14 +1979,14 @@ namespace BLL
                     f = null;
                     using (PlatformDAL<Function> dal = new PlatformDAL<Function>())
                     {
-                        // The guid is looked up first, then the name; by name, the first function
-                        // with that name in any system is the one that gets updated.
+                        // The guid is looked up first, then the name within the function's own
+                        // system.
                         f = dal.Table.Where(e => e.ElementGuid == jsonFunction.ElementGuid).FirstOrDefault();
                         if (f != null)
                             ProgramMain.Program.Log("(JSON) Element [" + f.Name + "] found by ElementGuid: " + f.ElementGuid);
                         else
                         {
-                            f = dal.Table.Where(e => e.Name == jsonFunction.Name).FirstOrDefault();
+                            f = dal.Table.Where(e => e.Name == jsonFunction.Name && e.SystemGuid == jsonFunction.SystemGuid).FirstOrDefault();
                             if (f != null)
                                 ProgramMain.Program.Log("(JSON) Element found by Name: " + f.Name);
                         }

@@ -16,7 +16,7 @@ namespace BLL
                 try
                 {
                    // The log path comes from the script name, e.g. "a.mq5" gives "a.log".
-                   String strLogFile = filename.Replace(".mq5", ".log");
+                   String strLogFile = Path.ChangeExtension(filename, ".log");
                     args += (" /log:\"" + strLogFile + "\" ");
                     ProcessStartInfo proc = new ProcessStartInfo(compiler);
                     proc.Arguments = args;
@@ -26,16 +26,19 @@ namespace BLL
                     proc.RedirectStandardError = true;
                     Process p = Process.Start(proc);
 
+                    // Standard error is read alongside, so neither full pipe blocks the compiler.
+                    var stderrRead = p.StandardError.ReadToEndAsync();
                     stdout = p.StandardOutput.ReadToEnd();
 
 
-                    stderr = p.StandardError.ReadToEnd();
+                    stderr = stderrRead.Result;
 
 
                     stdout += stderr;
 
                     // Waiting for exit lets the compiler finish the log file before it is read.
                     p.WaitForExit();
+                    p.Dispose();
                     if (File.Exists(strLogFile))
                         log = File.ReadAllText(strLogFile);
                     // The command line is always appended, even when no log file was found.

@@ -68,10 +68,11 @@ namespace BLL.Engines
                 // of them in the emitted text.
                 GetDefines(mqlCode);
                 GetManagers(null);
-                GetVariables(mqlCode);
                 GetHeader(mqlCode);
                 GetIncludes(mqlCode);
                 GetDLLs(mqlCode);
+                // Variables follow the includes, whose types they may use.
+                GetVariables(mqlCode);
                 GetInputs(mqlCode);
                 GetFunctions(mqlCode);
 
@@ -81,12 +82,13 @@ namespace BLL.Engines
             catch (Exception ex)
             {
                 Log(ex);
+                throw;
             }
 
-            // Each loop body is spliced in where ParseElement left the "LOOP__" + name marker. If
-            // a loop name is a prefix of another name, it will also match inside the longer
-            // marker.
-            foreach (KeyValuePair<string, string> pair in m_loopCode)
+            // Each loop body is spliced in where ParseElement left the "LOOP__" + name marker.
+            // Longer names go first, so a name that is a prefix of another does not match inside
+            // the longer marker.
+            foreach (KeyValuePair<string, string> pair in m_loopCode.OrderByDescending(p => p.Key.Length))
             {
                 string key = "LOOP__" + pair.Key;
                 mqlCode.Replace(key, pair.Value);
@@ -110,7 +112,7 @@ namespace BLL.Engines
 
         /// <summary>
         /// Maps a loop name to its generated body. Dictionary.Add throws on a duplicate loop name,
-        /// and ProcessItl catches that.
+        /// and ProcessItl logs that and passes it on.
         /// </summary>
         private Dictionary<string, string> m_loopCode = new Dictionary<string, string>();
 
@@ -471,6 +473,7 @@ namespace BLL.Engines
             catch (Exception ex)
             {
                 Log(ex);
+                throw;
             }
 
         }

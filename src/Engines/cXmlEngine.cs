@@ -63,6 +63,7 @@ namespace BLL.Engines
             catch (Exception ex)
             {
                 Log(ex);
+                throw;
             }
             Log(DateTime.Now, _T("End Xml") + ": " + dtoFunc.Name, false, false);
             return sb.ToString();
@@ -70,8 +71,8 @@ namespace BLL.Engines
 
         /// <summary>
         /// Emits one element per node, one ROW per table row and one LINK per outgoing link,
-        /// recursing into the link's destination. Nothing guards against cycles, so a loop in the
-        /// drawing recurses until the stack runs out.
+        /// recursing into the link's destination. A link back to a node that is being walked gets
+        /// an empty LINK, so a loop in the drawing is not walked again.
         /// </summary>
         private void XmlMapRecursive(ref Diagram diagram, TableNode seed, XmlWriter writer)
         {
@@ -96,7 +97,7 @@ namespace BLL.Engines
             }
             if (seed == null)
             {
-                Log("Can not find start element on " + diagram.Tag.ToString(), false);
+                Log("Can not find start element on " + diagram.Tag, false);
                 return;
             }
             ele = null;
@@ -123,6 +124,7 @@ namespace BLL.Engines
             }
             writer.WriteStartElement(ele.Type);    //<Logic Name=KQ-1 >
             WriteElement(ele, seed, writer);
+            m_path.Add(seed);
             for (int j = 0; j < seed.RowCount; j++)
             {
                 writer.WriteStartElement(XML_DEFS.E_ROW);  //<Row name=True>
@@ -143,19 +145,25 @@ namespace BLL.Engines
                 {
                     writer.WriteStartElement(XML_DEFS.E_LINK); // write element
                     writer.WriteAttributeString(XML_DEFS.LINKNUMBER, link.Text);
-                    if (link.Destination != null && link.Destination is TableNode)
+                    if (link.Destination != null && link.Destination is TableNode && !m_path.Contains(link.Destination))
                         XmlMapRecursive(ref diagram, (TableNode)link.Destination, writer);
                     writer.WriteEndElement();
                 }
                 writer.WriteEndElement();
             }
+            m_path.Remove(seed);
             writer.WriteEndElement();
 
         }
+
+        /// <summary>The nodes from the start node down to the one being walked.</summary>
+        private HashSet<DiagramNode> m_path = new HashSet<DiagramNode>();
+
         /// <summary>
-        /// Orders links by their numeric text. Unnumbered links count as 1, and a duplicate number
-        /// is bumped to the next free one. Example: texts "2", "", "1" give keys 2, 1, 3, so the
-        /// order is the empty link, the "2" link, then the "1" link.
+        /// Orders links by their numeric text. Unnumbered links, and links whose text is no number,
+        /// count as 1, and a duplicate number is bumped to the next free one. Example: texts "2",
+        /// "", "1" give keys 2, 1, 3, so the order is the empty link, the "2" link, then the "1"
+        /// link.
         /// </summary>
         private DiagramLinkCollection SortLinks(DiagramLinkCollection links)
         {
@@ -165,8 +173,8 @@ namespace BLL.Engines
             foreach (DiagramLink link in links)
             {
                 int jj = 1;
-                if (!string.IsNullOrEmpty(link.Text))
-                    jj = Convert.ToInt32(link.Text.Trim());
+                if (!string.IsNullOrEmpty(link.Text) && !int.TryParse(link.Text.Trim(), out jj))
+                    jj = 1;
                 while (sorter.ContainsKey(jj)) jj++;
                 sorter.Add(jj, link);
             }

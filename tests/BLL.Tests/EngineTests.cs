@@ -108,6 +108,7 @@ namespace BLL.Tests
             foreach (string line in new[] { "#define CHART NULL", "#define MODE_A 1", "#define MODE_B 2", "int count = 5;", "int hits = 0;", "int _handle_iMA;",
                 "double _buffer_iMA[1 + 1];", "double _iMA = 0;", "#include <x.mqh>" })
                 Assert.Contains(NL + line + NL, NL + code);
+            Assert.True(code.IndexOf("#include <x.mqh>", StringComparison.Ordinal) < code.IndexOf("int count = 5;", StringComparison.Ordinal), "includes come before the variables");
             string onInit = Block(code, "int OnInit()");
             Assert.Contains("_handle_iMA =iMA(SYMBOL_CURRENT,PERIOD_CURRENT,50,0,MODE_SMA,PRICE_CLOSE);", onInit);
             foreach (string head in new[] { "int OnInit()", "void OnDeinit(", "void fnWriteComment(" })
@@ -122,7 +123,7 @@ namespace BLL.Tests
                 "hits = hits + 1;",
                 "if(CopyBuffer(_handle_iMA, 0,1, 1, _buffer_iMA) != -1)\n _iMA = _buffer_iMA[0];",
                 "ExtCall_" + s + "();",
-                "if ( (( ( Close[1] > Open[1] ) && ( Close[1+1] < Open[1+1]) )) && ( count > 2 ))" + NL + "{",
+                "if ( ( ( ( Close[1] > Open[1] ) && ( Close[1+1] < Open[1+1]) ) ) && ( count > 2 ))" + NL + "{",
                 "for(int i = 0; i < 3; i++)" + NL + "{" + NL + "count = 5;" + NL + "}",
                 "}" + NL + "else" + NL + "{",
                 "return ;",
@@ -135,6 +136,33 @@ namespace BLL.Tests
                 at = next + part.Length;
             }
             Assert.DoesNotContain("LOOP__", code);
+        }
+
+        [Fact]
+        public void GetCode_SplicesEachLoopUnderItsOwnName()
+        {
+            uxDtoFunction sys = NewSystem("Loops" + Short());
+            uxDtoVariable a = Var(sys, "a", "int", "1"), b = Var(sys, "b", "int", "2");
+            Utils.Save(a);
+            Utils.Save(b);
+            var loops = new[] { "R", "R1" }.Select(n => new uxDtoFunction { ElementGuid = G(), Type = "loop", FunctionTypeType = "loop", SystemGuid = sys.ElementGuid, SystemName = sys.Name }).ToArray();
+            Func<string, string, List<string>> lines = (g, entry) => new List<string> { "begin|element|" + g + entry, "terminate|element|" + g + entry };
+            var itl = new Hashtable { { sys.ElementGuid, lines(sys.ElementGuid, "||entry").Take(1).Concat(lines(loops[0].ElementGuid, "")).Concat(lines(loops[1].ElementGuid, "")).Concat(lines(sys.ElementGuid, "||entry").Skip(1)).ToList() },
+                { loops[0].ElementGuid, lines(a.ElementGuid, "") }, { loops[1].ElementGuid, lines(b.ElementGuid, "") } };
+            Program.ShellService.LoadSystem(sys.ElementGuid);
+            // Both ways round, so the shorter name is spliced first once.
+            foreach (string[] names in new[] { new[] { "R", "R1" }, new[] { "R1", "R" } })
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    loops[i].Name = names[i];
+                    loops[i].Code = "while(" + names[i] + " > 0)";
+                    Utils.Save(loops[i]);
+                }
+                string code = new Mql5Engine().GetCode(itl);
+                Assert.Contains("while(" + names[0] + " > 0)" + NL + "{" + NL + "a = 1;" + NL + "}", code);
+                Assert.Contains("while(" + names[1] + " > 0)" + NL + "{" + NL + "b = 2;" + NL + "}", code);
+            }
         }
 
         [Fact]
@@ -221,6 +249,14 @@ namespace BLL.Tests
             Assert.Equal(":B 2:A 1:C", Links(logic.Elements("ROW").First()));
             Assert.Equal(":End", Links(logic.Elements("ROW").Last()));
             Assert.Equal("end", logic.Elements("ROW").Last().Element("LINK").Elements().Single().Name.LocalName);
+
+            // A link back to an earlier node does not walk that node again.
+            XElement loop = Drawing("<TableNode Id=\"s\" Caption=\"start\" Tag=\"{S}\">" + Row("next") + "</TableNode><TableNode Id=\"a\" Tag=\"{A}\">" + Row("next") + "</TableNode>",
+                "<Link From=\"s\" Row=\"0\" To=\"a\"/><Link From=\"a\" Row=\"0\" To=\"s\"/>", "S:start", "A:variable");
+            Assert.Empty(loop.Element("start").Element("ROW").Element("LINK").Element("variable").Element("ROW").Element("LINK").Elements());
+            // Without a drawing only the root and the function are written.
+            string bare = new cXmlEngine(null, 0, 0).GetXml(new dtoFunction { ElementGuid = G(), Name = "fnBare", Type = "function", Version = "" });
+            Assert.Empty(XElement.Parse(bare).Element("FUNCTION").Elements());
         }
 
         [Fact]
@@ -245,6 +281,8 @@ namespace BLL.Tests
             Assert.Equal("if ( (( a == b ) || ( c <= d )) && ( e != f ))" + NL + "{" + NL,
                 call(new[] { c("a", "EQUAL_TO", "b", "or", 1, 0), c("c", "LESS_THAN_EQUAL", "d", "AND", 0, 1), c("e", "NOT_EQUAL_TO", "f", "", 0, 0) }));
             Assert.Contains("( ( High[2] < Low ) && ( High[2+1] > Low) )", call(new[] { c("High[ 2 ]", "cross_down", "Low", "", 0, 0) }));
+            string grouped = call(new[] { c("Close[1]", "CROSS_UP", "Open[1]", "OR", 1, 0), c("a", "LESS_THAN", "b", "", 0, 1) });
+            Assert.Equal(grouped.Count(x => x == '('), grouped.Count(x => x == ')'));
 
             // A function operand of the selected system is called again one bar earlier.
             uxDtoFunction sys = NewSystem("Br" + Short());
@@ -255,6 +293,10 @@ namespace BLL.Tests
             Utils.Save(fn);
             Globals.Active.SelectedSystem = sys;
             Assert.Contains("( ( _fnShift > Close[0] ) && ( fnShift(14,0+1) < Close[0+1]) )", call(new[] { c("_fnShift", "CROSS_UP", "Close[0]", "", 0, 0) }));
+            uxDtoFunction plain = Fn(sys, "fnPlain", "int period");
+            plain.ReturnType = "double";
+            Utils.Save(plain);
+            Assert.Contains("( ( _fnPlain > Close[0] )", call(new[] { c("_fnPlain", "CROSS_UP", "Close[0]", "", 0, 0) }));
 
             Assert.Equal("}" + NL + "else" + NL + "{" + NL, Mql5Branch.GetMqlRow("false", "begin"));
             Assert.Equal("}" + NL, Mql5Branch.GetMqlRow("false", "terminate"));
@@ -273,7 +315,7 @@ namespace BLL.Tests
                 Dependencies = { new dtoDependency { Name = "fnLog", Data = "tag=__CALL__|template=L:5,V:x,O:NoSuchOption" } },
             };
             var m = new Mql5Function(add);
-            Assert.Equal("double fnAdd(int a,double b)", m.Prototype);
+            Assert.Equal("double fnAdd(double b,int a)", m.Prototype);
             Assert.Equal("_fnAdd =fnAdd(2.5,1);", m.Call);
             Assert.Equal("", m.OnInitCode);
             Assert.Contains("fnLog ( 5,x,NoSuchOption );", m.GeneratedCode);

@@ -62,6 +62,11 @@ namespace BLL.Tests
 
             Assert.NotNull(Utils.LoadJsonFile(WriteJson(Json(G(), name + "X", "1", "forced")), true));
             Assert.Equal(new[] { "1", "forced" }, new[] { Utils.GetSystem(g).Version, Utils.GetSystem(g).Comment });
+            // By name, only a function of the same system is upgraded.
+            uxDtoFunction other = Json(G(), name + "X", "9", "other system");
+            other.SystemGuid = G();
+            Assert.Equal(other.ElementGuid, Utils.LoadJsonFile(WriteJson(other)).ElementGuid);
+            Assert.Equal("forced", Utils.GetSystem(g).Comment);
 
             // A parameter that an upgrade dropped may come back with a later file.
             uxDtoFunction p = Fn(null, "fnPar" + Short(), "int a", "int b", "int c");
@@ -107,6 +112,12 @@ namespace BLL.Tests
             Assert.Null(Utils.GetVariableByName("period", name));
             Assert.Contains(Utils.GetElements(sys.ElementGuid), e => e.Name == "Signal" && e.Type == "logic");
             Assert.Single(Utils.GetFunctions(sys.ElementGuid), f => f.Name == "fnArch" && f.Parameters.Count == 1);
+
+            // An archive with no system entry loads no system.
+            string bare = Path.Combine(Tmp, "bare.vts");
+            using (var archive = new ZipArchive(File.Create(bare), ZipArchiveMode.Create))
+                archive.CreateEntry("manifest.txt");
+            Assert.Null(Utils.LoadJsonFile(bare));
         }
 
         [Fact]

@@ -28,6 +28,17 @@ namespace BLL.Tests
             Assert.True(vProcess.Compile(compiler, "/compile:\"" + bad + "\"", bad, ref stdout, ref stderr, true, ref log));
             Assert.Contains("unbalanced braces", log);
             Assert.Contains("1 error(s)", stdout);
+
+            // A script named in capitals keeps its text; the log goes beside it.
+            string upper = WriteFile("UPPER.MQ5", "void OnTick()\n{\n}\n");
+            vProcess.Compile(compiler, "/compile:\"" + upper + "\"", upper, ref stdout, ref stderr, false, ref log);
+            Assert.Equal("void OnTick()\n{\n}\n", File.ReadAllText(upper));
+            Assert.True(File.Exists(Path.Combine(Tmp, "UPPER.log")));
+
+            // A compiler that fills the error pipe before it writes its output is read to the end.
+            var run = System.Threading.Tasks.Task.Run(() => vProcess.Compile("/bin/sh", "-c \"head -c 100000 /dev/zero >&2; echo compiled\"", good, ref stdout, ref stderr, false, ref log));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)) && run.Result);
+            Assert.Equal(new[] { 100000, 0 }, new[] { stderr.Length, stdout.IndexOf("compiled") });
         }
 
         [Fact]

@@ -51,9 +51,7 @@ namespace BLL.Engines.Mql5
                     rv = new Mql5Function(element);
                     break;
                 default:
-                    // The log names this wrapper's type and guid, not those of the element being
-                    // converted.
-                    Utils.Log("unsupported element type: " + ElementType + " for guid: " + Guid);
+                    Utils.Log("unsupported element type: " + element.Type + " for guid: " + element.ElementGuid);
                     break; 
             }
             return rv;

@@ -130,7 +130,7 @@ namespace BLL.Engines.Mql5
             if ((condition.Operator.ToUpper() == "CROSS_UP") ||
                 (condition.Operator.ToUpper() == "CROSS_DOWN"))
             {
-                temp_xml += GetMqlCrossOver(condition);
+                temp_xml += open_parenthesis + " " + GetMqlCrossOver(condition) + " " + close_parenthesis;
             }
             else
             {
@@ -270,9 +270,11 @@ namespace BLL.Engines.Mql5
                 if (newFunc != null)
                 {
                     var fpar = new dtoFunction(newFunc, "");
-                    // The function must have a parameter named shift, compared without case, or
-                    // this line throws.
+                    // Without a parameter named shift, compared without case, the function has no
+                    // earlier bar and the operand is kept as it is.
                     var shiftParam = fpar.Parameters.Where(p => p.Name.ToLower() == "shift").FirstOrDefault();
+                    if (shiftParam == null)
+                        return false;
                     shiftParam.Value = shiftParam.Value + "+1";
                     // A void return type drops the assignment from the call, leaving a bare
                     // expression usable inside the condition.

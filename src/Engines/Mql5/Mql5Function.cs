@@ -97,7 +97,8 @@ namespace BLL.Engines.Mql5
         {
             get
             {
-                // The buffer value one bar before the shift, used for crossover comparisons.
+                // The buffer array that Call's CopyBuffer fills; declared with room for shift + 1
+                // values.
                 var mqlVar = new Mql5Variable(new dtoVariable() { Name = BufferName + "[" + ShiftValue + " + 1]", DataType = "double" });
                 mqlVar.SetValue = false;
                 return mqlVar;
@@ -139,7 +140,7 @@ namespace BLL.Engines.Mql5
             {
                 string _return = string.IsNullOrEmpty(m_function.ReturnType) ? "void" : m_function.ReturnType;
                 string parameters = "";
-                foreach (dtoVariable dtoVar in m_function.Parameters)
+                foreach (dtoVariable dtoVar in m_function.Parameters.OrderBy(p => p.DisplayOrder))
                     parameters += Mql5Utils.GetMql4DataType(dtoVar.DataType) + " " + dtoVar.Name + ",";
                 if (parameters.Length > 0)
                     parameters = parameters.Substring(0, parameters.Length - 1);
@@ -219,7 +220,7 @@ namespace BLL.Engines.Mql5
                 }
 
                 string parameters = "";
-                // Arguments follow DisplayOrder, not list order.
+                // Arguments follow DisplayOrder, not list order, as the prototype does.
                 foreach (dtoVariable dtoVar in  m_function.Parameters.OrderBy(p => p.DisplayOrder))
                 {
                     if (prepend && dtoVar.Name == "shift")
@@ -255,7 +256,7 @@ namespace BLL.Engines.Mql5
         public String GeneratedCode
         {
             get { return MQL; }
-            set { m_generatedMql = value; }
+            set { MQL = value; }
         }
 
         public string MQL
