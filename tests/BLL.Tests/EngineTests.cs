@@ -146,9 +146,13 @@ namespace BLL.Tests
             Utils.Save(a);
             Utils.Save(b);
             var loops = new[] { "R", "R1" }.Select(n => new uxDtoFunction { ElementGuid = G(), Type = "loop", FunctionTypeType = "loop", SystemGuid = sys.ElementGuid, SystemName = sys.Name }).ToArray();
-            Func<string, string, List<string>> lines = (g, entry) => new List<string> { "begin|element|" + g + entry, "terminate|element|" + g + entry };
-            var itl = new Hashtable { { sys.ElementGuid, lines(sys.ElementGuid, "||entry").Take(1).Concat(lines(loops[0].ElementGuid, "")).Concat(lines(loops[1].ElementGuid, "")).Concat(lines(sys.ElementGuid, "||entry").Skip(1)).ToList() },
-                { loops[0].ElementGuid, lines(a.ElementGuid, "") }, { loops[1].ElementGuid, lines(b.ElementGuid, "") } };
+            Func<string, List<string>> lines = g => new List<string> { "begin|element|" + g, "terminate|element|" + g };
+            var itl = new Hashtable
+            {
+                { sys.ElementGuid, new List<string> { "begin|element|" + sys.ElementGuid + "||entry" }.Concat(lines(loops[0].ElementGuid)).Concat(lines(loops[1].ElementGuid))
+                    .Concat(new[] { "terminate|element|" + sys.ElementGuid + "||entry" }).ToList() },
+                { loops[0].ElementGuid, lines(a.ElementGuid) }, { loops[1].ElementGuid, lines(b.ElementGuid) },
+            };
             Program.ShellService.LoadSystem(sys.ElementGuid);
             // Both ways round, so the shorter name is spliced first once.
             foreach (string[] names in new[] { new[] { "R", "R1" }, new[] { "R1", "R" } })
