@@ -102,25 +102,25 @@ namespace BLL.Engines.Mql5
         private string GetMqlLogicCondition(dtoCondition condition)
         {
             string mql_logic = string.Empty;
-            string temp_xml = string.Empty;
+            string temp_mql = string.Empty;
             string left_operand = condition.LeftOperand;
             string right_operand = condition.RightOperand;
-            bool flag = true;
+            bool configured = true;
 
             // Individual conditions repeat the placeholder check; an unconfigured one becomes
             // "false" and adds a warning to the comment.
             if (left_operand == EnterOrChoose)
-                flag = false;
+                configured = false;
             if (right_operand == EnterOrChoose)
-                flag = false;
-            if (flag == false)
+                configured = false;
+            if (configured == false)
             {
                 Utils.Log(_T("Condition not configured correctly"));
                 this.Comment += "\n// Warning: Condition below not configured correctly";
                 mql_logic += "false";
                 return mql_logic;
             }
-            temp_xml = string.Empty;
+            temp_mql = string.Empty;
 
             string open_parenthesis = GetMqlOpenParenthesis(condition.NumOpenParenthesis);
             string close_parenthesis = GetMqlCloseParenthesis(condition.NumCloseParenthesis);
@@ -130,15 +130,15 @@ namespace BLL.Engines.Mql5
             if ((condition.Operator.ToUpper() == "CROSS_UP") ||
                 (condition.Operator.ToUpper() == "CROSS_DOWN"))
             {
-                temp_xml += open_parenthesis + " " + GetMqlCrossOver(condition) + " " + close_parenthesis;
+                temp_mql += open_parenthesis + " " + GetMqlCrossOver(condition) + " " + close_parenthesis;
             }
             else
             {
-                temp_xml = temp_xml + open_parenthesis + " " + left_operand + " "
+                temp_mql = temp_mql + open_parenthesis + " " + left_operand + " "
                         + GetMqlOperator(condition.Operator) + " " + right_operand + " " + close_parenthesis;
             }
 
-            mql_logic = mql_logic + "(" + temp_xml + ")";
+            mql_logic = mql_logic + "(" + temp_mql + ")";
 
             // Only AND and OR join conditions; any other value adds no operator, so the last
             // condition should have neither.
@@ -204,20 +204,18 @@ namespace BLL.Engines.Mql5
         private string GetMqlCrossOver(dtoCondition condition)
         {
             string result = string.Empty;
-            string string1 = string.Empty;
-            string string2 = string.Empty;
-            string string3 = string.Empty;
-            string string4 = string.Empty;
-            string string5 = string.Empty;
-            string string6 = string.Empty;
+            string leftNow = string.Empty;
+            string leftBefore = string.Empty;
+            string rightNow = string.Empty;
+            string rightBefore = string.Empty;
 
-            GetMqlCrossOverOperand(condition.LeftOperand, ref string3, ref string4);
-            GetMqlCrossOverOperand(condition.RightOperand, ref string5, ref string6);
+            GetMqlCrossOverOperand(condition.LeftOperand, ref leftNow, ref leftBefore);
+            GetMqlCrossOverOperand(condition.RightOperand, ref rightNow, ref rightBefore);
 
             if (condition.Operator.ToUpper() == "CROSS_UP")
-                result += "( ( " + string3 + " > " + string5 + " ) && ( " + string4 + " < " + string6 + ") )";
+                result += "( ( " + leftNow + " > " + rightNow + " ) && ( " + leftBefore + " < " + rightBefore + ") )";
             else if (condition.Operator.ToUpper() == "CROSS_DOWN")
-                result += "( ( " + string3 + " < " + string5 + " ) && ( " + string4 + " > " + string6 + ") )";
+                result += "( ( " + leftNow + " < " + rightNow + " ) && ( " + leftBefore + " > " + rightBefore + ") )";
 
             return result;
         }
@@ -227,34 +225,33 @@ namespace BLL.Engines.Mql5
         /// </summary>
         private bool GetMqlCrossOverOperand(string operand, ref string first, ref string second)
         {
-            String rvString = string.Empty;
             int leftBracket = 0;
             int rightBracket = 0;
             string shift = "1";
-            string xmlValue = operand.Trim();
+            string value = operand.Trim();
             // Only these price series support the bracket form; other bracketed names return
             // false.
             string[] mql4Names = { "High", "Low", "Open", "Close", "Volume" };
 
-            first = xmlValue;
-            second = xmlValue;
+            first = value;
+            second = value;
 
-            leftBracket = xmlValue.IndexOf('[');
+            leftBracket = value.IndexOf('[');
             if (leftBracket > 0)
             {
-                rightBracket = xmlValue.IndexOf(']');
+                rightBracket = value.IndexOf(']');
                 // With no valid closing bracket the name keeps its bracket text, so the name check
                 // fails.
                 if (rightBracket > 0 && rightBracket > leftBracket)
                 {
-                    shift = xmlValue.Substring(leftBracket + 1, rightBracket - (leftBracket + 1)).Trim();
-                    xmlValue = xmlValue.Substring(0, leftBracket).Trim();
+                    shift = value.Substring(leftBracket + 1, rightBracket - (leftBracket + 1)).Trim();
+                    value = value.Substring(0, leftBracket).Trim();
                 }
 
-                if (mql4Names.Contains(xmlValue))
+                if (mql4Names.Contains(value))
                 {
-                    first = xmlValue + "[" + shift + "]";
-                    second = xmlValue + "[" + shift + "+1]";
+                    first = value + "[" + shift + "]";
+                    second = value + "[" + shift + "+1]";
                     return true;
                 }
                 return false;

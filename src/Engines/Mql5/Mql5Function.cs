@@ -179,10 +179,10 @@ namespace BLL.Engines.Mql5
 
         private string getCall()
         {
-            bool prepend = false;
+            bool skipShift = false;
             // The handle-creating call for an indicator leaves out the shift parameter, because
             // CopyBuffer supplies it.
-            if (IsIndicator) prepend = true;
+            if (IsIndicator) skipShift = true;
 
             string _return = "";
             if (m_function.CodeType == "native-snippet")
@@ -208,9 +208,7 @@ namespace BLL.Engines.Mql5
                         var ivar = m_function.Parameters.Where(i => i.DataType == "int" && i.Name == iname).FirstOrDefault();
                         if (ivar != null)
                         {
-                            if (IsOffset(dvar))
-                                ;
-                            else
+                            if (!IsOffset(dvar))
                             {
                                 ivar.Value = dvar.Value;
                                 dvar.Value = "0";
@@ -223,9 +221,7 @@ namespace BLL.Engines.Mql5
                 // Arguments follow DisplayOrder, not list order, as the prototype does.
                 foreach (dtoVariable dtoVar in  m_function.Parameters.OrderBy(p => p.DisplayOrder))
                 {
-                    if (prepend && dtoVar.Name == "shift")
-                        ;
-                    else
+                    if (!(skipShift && dtoVar.Name == "shift"))
                         parameters += new Mql5Variable(dtoVar).Value + ",";
                 }
                 if (parameters.Length > 0)
@@ -253,7 +249,7 @@ namespace BLL.Engines.Mql5
             return false;
         }
 
-        public String GeneratedCode
+        public new String GeneratedCode
         {
             get { return MQL; }
             set { MQL = value; }
@@ -271,7 +267,7 @@ namespace BLL.Engines.Mql5
             return v;
         }
 
-        public String CodeType
+        public new String CodeType
         {
             get { return m_function.CodeType; }
             set { m_function.CodeType = value; }
