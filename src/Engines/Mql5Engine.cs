@@ -121,11 +121,11 @@ namespace BLL.Engines
         /// </summary>
         private void GetExterns()
         {
-            using (PlatformDAL<Variable> dvb = new PlatformDAL<Variable>())
+            using (PlatformDAL<Variable> vDal = new PlatformDAL<Variable>())
             {
                 // The comparison on VarType ignores case, and the results are ordered by name so
                 // the extern declarations come out in a stable order.
-                List<Variable> data = dvb.Table.Where(v => v.VarType.ToLower() == "extern" && v.SystemGuid == Program.SelectedSystemGuid).OrderBy(v => v.Name).ToList();
+                List<Variable> data = vDal.Table.Where(v => v.VarType.ToLower() == "extern" && v.SystemGuid == Program.SelectedSystemGuid).OrderBy(v => v.Name).ToList();
                 {
                     foreach (Variable source in data)
                     {
@@ -259,8 +259,7 @@ namespace BLL.Engines
                                     // Include dependencies carry the include text in Data.
                                     if (dep.Name == "include")
                                     {
-                                        string include = dep.Data;
-                                        AddInclude(include);
+                                        AddInclude(dep.Data);
                                     }
 
 
@@ -301,7 +300,7 @@ namespace BLL.Engines
         {
             // Duplicates are detected after trimming, so entries that differ only in surrounding
             // whitespace are added once.
-            string exists = m_includes.Where(s => s.ToString().Trim() == mql.Trim()).FirstOrDefault();
+            string exists = m_includes.Where(s => s.Trim() == mql.Trim()).FirstOrDefault();
             if (string.IsNullOrEmpty(exists))
                 m_includes.Add(mql);
         }
@@ -420,17 +419,17 @@ namespace BLL.Engines
         /// <param name="mqlCode"></param>
         public void GetFunctions(StringBuilder mqlCode)
         {
-            List<string> lists = new List<string>();
+            List<string> libraryNames = new List<string>();
             // Only the first function for each LibraryFunctionName is emitted, which stops a
             // shared library body from appearing twice. Functions with no library name are always
             // emitted.
             foreach (Mql5Function f in m_elementList.Where(e => e is Mql5Function).ToList())
             {
-                if (string.IsNullOrEmpty(f.LibraryFunctionName) || (!string.IsNullOrEmpty(f.LibraryFunctionName) && !lists.Contains(f.LibraryFunctionName))) 
+                if (string.IsNullOrEmpty(f.LibraryFunctionName) || (!string.IsNullOrEmpty(f.LibraryFunctionName) && !libraryNames.Contains(f.LibraryFunctionName))) 
                     if (!string.IsNullOrWhiteSpace(f.GeneratedCode))
                         mqlCode.AppendLine(f.GeneratedCode);
                 if (!string.IsNullOrEmpty(f.LibraryFunctionName))
-                    lists.Add(f.LibraryFunctionName);
+                    libraryNames.Add(f.LibraryFunctionName);
             }
         }
 
@@ -512,7 +511,7 @@ namespace BLL.Engines
                         break;
                     default:
                         {
-                            Log("Malformed ITL, command not found: " + data.Command.ToString(), false);
+                            Log("Malformed ITL, command not found: " + data.Command, false);
                         }
                         break;
                 }
@@ -539,7 +538,7 @@ namespace BLL.Engines
                     }
                 default:
                     {
-                        Log(_T("Malformed ITL, type not found") + ": " + itlData.Type.ToString(), false);
+                        Log(_T("Malformed ITL, type not found") + ": " + itlData.Type, false);
                         break;
                     }
             }
@@ -567,7 +566,7 @@ namespace BLL.Engines
                     }
                 default:
                     {
-                        Log(_T("Malformed ITL, type not found") + ": " + itlData.Type.ToString(), false);
+                        Log(_T("Malformed ITL, type not found") + ": " + itlData.Type, false);
                         break;
                     }
             }
@@ -673,7 +672,7 @@ namespace BLL.Engines
                 mql += eMessage.MqlPost;
             }
             // Split into single lines so that the marker insertion in ParseItl can count by line.
-            mqlList.AddRange((mql).Split('\n'));
+            mqlList.AddRange(mql.Split('\n'));
         }
 
         /// <summary>
@@ -695,7 +694,7 @@ namespace BLL.Engines
                 }
                 else if (element is dtoFunction)
                 {
-                    mql4Element = new Mql5Function((element as dtoFunction));
+                    mql4Element = new Mql5Function(element as dtoFunction);
                 }
                 else
                 {

@@ -117,7 +117,7 @@ namespace BLL.Engines
             }
             // A node with no matching Element record ends this branch before any element is
             // opened, so the parent LINK is left empty.
-            if (ele == (dtoElement)null)
+            if (ele == null)
             {
                 Log("element not found:" + seed.Caption, false);
                 return;
@@ -130,7 +130,7 @@ namespace BLL.Engines
                 writer.WriteStartElement(XML_DEFS.E_ROW);  //<Row name=True>
                 // The row name comes from the third column of the row.
                 writer.WriteAttributeString(XML_DEFS.ROWNAME, seed[2, j].Text);
-                if (ele != (dtoElement)null)
+                if (ele != null)
                 {
                     // Only logic elements pass their name down to their rows; other types write an
                     // empty LOGICNAME.
@@ -172,15 +172,15 @@ namespace BLL.Engines
 
             foreach (DiagramLink link in links)
             {
-                int jj = 1;
-                if (!string.IsNullOrEmpty(link.Text) && !int.TryParse(link.Text.Trim(), out jj))
-                    jj = 1;
-                while (sorter.ContainsKey(jj)) jj++;
-                sorter.Add(jj, link);
+                int key = 1;
+                if (!string.IsNullOrEmpty(link.Text) && !int.TryParse(link.Text.Trim(), out key))
+                    key = 1;
+                while (sorter.ContainsKey(key)) key++;
+                sorter.Add(key, link);
             }
-            for (int jj = 0; jj < sorter.Count; jj++)
+            for (int i = 0; i < sorter.Count; i++)
             {
-                DiagramLink link = (DiagramLink)sorter.GetByIndex(jj);
+                DiagramLink link = (DiagramLink)sorter.GetByIndex(i);
                 rv.Add(link);
             }
             return rv;
