@@ -1358,7 +1358,7 @@ namespace BLL
                 }
             }
 
-            return (leftovers.Count());  
+            return leftovers.Count();  
 
         }
 
@@ -1596,11 +1596,11 @@ namespace BLL
         /// <summary>
         /// Only uxDtoElement instances are updated; for any other T this does nothing.
         /// </summary>
-        public static void UpdateGuid<T>(ref T type, string guid)
+        public static void UpdateGuid<T>(ref T item, string guid)
         {
-            if (type is uxDtoElement)
+            if (item is uxDtoElement)
             {
-                uxDtoElement uxel = type as uxDtoElement;
+                uxDtoElement uxel = item as uxDtoElement;
                 UpdateGuid(ref uxel, guid);
             }
         }
@@ -1808,10 +1808,10 @@ namespace BLL
         /// </summary>
         public static bool OverWriteDataBase()
         {
-            string dir = System.IO.Path.Combine(Utils.GetDataDirectory(), "Export", "Database","settings.txt");
-            if (File.Exists(dir))
+            string settingsFile = System.IO.Path.Combine(Utils.GetDataDirectory(), "Export", "Database","settings.txt");
+            if (File.Exists(settingsFile))
             {
-                string text = File.ReadAllText(dir);
+                string text = File.ReadAllText(settingsFile);
                 if (text.Trim().ToLower() == "overwrite=true")
                 {
                     return true;
@@ -1823,8 +1823,8 @@ namespace BLL
 
         public static string GetExtensionDirectory()
         {
-            string exports = System.IO.Path.Combine(GetDataDirectory(), ConfigurationManager.AppSettings["ExtensionPath"]);
-            return exports;
+            string extensions = System.IO.Path.Combine(GetDataDirectory(), ConfigurationManager.AppSettings["ExtensionPath"]);
+            return extensions;
         }
 
         /// <summary>
@@ -1848,18 +1848,18 @@ namespace BLL
         /// A deep copy made through binary serialization, so T and everything it holds must be
         /// [Serializable]. A guid, when given, is applied to the copy only.
         /// </summary>
-        public static T Clone<T>(T type, string guid = "")
+        public static T Clone<T>(T item, string guid = "")
         {
             System.Runtime.Serialization.IFormatter formatter = new BinaryFormatter();
             Stream stream = new MemoryStream();
             using (stream)
             {
-                formatter.Serialize(stream, type);
+                formatter.Serialize(stream, item);
                 stream.Seek(0, SeekOrigin.Begin);
-                T temp = (T)formatter.Deserialize(stream);
+                T copy = (T)formatter.Deserialize(stream);
                 if (!string.IsNullOrWhiteSpace(guid))
-                    UpdateGuid<T>(ref temp, guid);
-                return temp;
+                    UpdateGuid<T>(ref copy, guid);
+                return copy;
             }
         }
 
